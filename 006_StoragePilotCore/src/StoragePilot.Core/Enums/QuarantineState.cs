@@ -1,0 +1,11 @@
+namespace StoragePilot.Core.Enums
+{
+    public enum QuarantineState
+    {
+        Pending,
+        Active,
+        Restored,
+        Purged,
+        Corrupted
+    }
+}

@@ -1,0 +1,3 @@
+namespace StoragePilot.Core.Models;
+
+public sealed record AppUninstallOutcome(AppUninstallStatus Status, string Message);
