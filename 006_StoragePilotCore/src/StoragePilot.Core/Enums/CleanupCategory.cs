@@ -20,6 +20,7 @@ namespace StoragePilot.Core.Enums
         Duplicates,
         LargeFiles,
         GitArtifacts,
-        Other
+        Other,
+        Downloads
     }
 }

@@ -12,6 +12,11 @@ namespace StoragePilot.Core.Enums
         ScheduledCleanup,
         StorageAlerts,
         RecoveryCenter,
-        AdvancedReports
+        AdvancedReports,
+        Inventory,
+        Workspace,
+        Dashboard,
+        User,
+        NetworkThrottled
     }
 }

@@ -6,6 +6,7 @@ namespace StoragePilot.Core.Enums
         Active,
         Restored,
         Purged,
-        Corrupted
+        Corrupted,
+        Restoring
     }
 }

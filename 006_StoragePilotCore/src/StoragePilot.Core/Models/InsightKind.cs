@@ -12,6 +12,9 @@ namespace StoragePilot.Core.Models
         InstallerCache,
         UserData,
         SystemFile,
-        VirtualDisk
+        VirtualDisk,
+        TemporaryFiles,
+        Downloads,
+        InstalledApps
     }
 }

@@ -2,13 +2,6 @@ using StoragePilot.Core.Enums;
 
 namespace StoragePilot.Core.Models;
 
-// Where an insight came from.
-public enum InsightKind
-{
-    SystemCache = 0,
-    AppData = 1
-}
-
 public sealed class StorageInsightRule
 {
     public required string Id { get; init; }
