@@ -13,6 +13,16 @@ public sealed class TempTree : IDisposable
         return path;
     }
 
+    /// <summary>A sparse file: large on paper, cheap on disk.</summary>
+    public string Sparse(string relative, long sizeBytes)
+    {
+        string path = Path.Combine(Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var stream = new FileStream(path, FileMode.Create);
+        stream.SetLength(sizeBytes);
+        return path;
+    }
+
     public string Dir(string relative) => Directory.CreateDirectory(Path.Combine(Root, relative)).FullName;
 
     public void Dispose()

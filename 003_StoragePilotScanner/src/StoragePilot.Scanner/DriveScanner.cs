@@ -78,7 +78,7 @@ public class DriveScanner : IDriveScanner
                         DriveType.Removable => DriveTypeModel.Removable,
                         DriveType.Network => DriveTypeModel.Network,
                         DriveType.Ram => DriveTypeModel.Ram,
-                        DriveType.CDRom => DriveTypeModel.CDRom,
+                        DriveType.CDRom => DriveTypeModel.CdRom,
                         _ => DriveTypeModel.Unknown
                     };
 

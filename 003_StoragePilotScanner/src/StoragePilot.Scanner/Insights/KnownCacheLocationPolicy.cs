@@ -42,7 +42,7 @@ public sealed class KnownCacheLocationPolicy : ICleanableLocationPolicy
         {
             foreach (string pattern in rule.PathPatterns)
             {
-                foreach (string expanded in StorageInsightsService.ExpandPattern(_expand(pattern), includeDescendants: false))
+                foreach (string expanded in StorageInsightsService.ExpandPattern(_expand(pattern), targetsFile: false))
                 {
                     if (string.Equals(expanded, full, StringComparison.OrdinalIgnoreCase))
                     {

@@ -245,7 +245,7 @@ public sealed class StorageInsightsService : IStorageInsightsService
             }
 
             var measurement = await _traversal
-                .MeasureDirectoryAsync(path, options, cancellationToken: ct)
+                .MeasureDirectoryAsync(path, options, ct: ct)
                 .ConfigureAwait(false);
             return (measurement.TotalBytes, measurement.FileCount);
         }

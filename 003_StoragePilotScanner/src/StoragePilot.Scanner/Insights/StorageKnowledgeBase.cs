@@ -31,7 +31,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-hiberfil", app: "Windows", title: "Hibernation file",
-            kind: InsightKind.SystemReserved, risk: RiskLevel.Dangerous,
+            kind: InsightKind.SystemFile, risk: RiskLevel.Review,
             paths: new[] { @"%SYSTEMDRIVE%\hiberfil.sys" },
             what: "Saves memory contents for hibernate and Fast Startup. Its size scales with installed RAM.",
             ifRemoved: "Turning hibernation off removes the file but also disables Hibernate and Fast Startup.",
@@ -40,7 +40,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-pagefile", app: "Windows", title: "Virtual memory (page file)",
-            kind: InsightKind.SystemReserved, risk: RiskLevel.Critical,
+            kind: InsightKind.SystemFile, risk: RiskLevel.Protected,
             paths: new[] { @"%SYSTEMDRIVE%\pagefile.sys" },
             what: "Virtual memory used when RAM is full. Windows grows it automatically when it is system-managed.",
             ifRemoved: "Never delete it. Too small a page file causes app crashes and out-of-memory errors.",
@@ -49,7 +49,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-old", app: "Windows", title: "Previous Windows installation",
-            kind: InsightKind.TemporaryFiles, risk: RiskLevel.Caution,
+            kind: InsightKind.TemporaryFiles, risk: RiskLevel.LowRisk,
             paths: new[] { @"%SYSTEMDRIVE%\Windows.old" },
             what: "Copy of the previous Windows version kept after a feature update.",
             ifRemoved: "You can no longer roll back to the previous Windows version.",
@@ -57,7 +57,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-update-download", app: "Windows", title: "Windows Update downloads",
-            kind: InsightKind.TemporaryFiles, risk: RiskLevel.Caution,
+            kind: InsightKind.TemporaryFiles, risk: RiskLevel.LowRisk,
             paths: new[] { @"%WINDIR%\SoftwareDistribution\Download" },
             what: "Update packages already downloaded by Windows Update.",
             ifRemoved: "Pending updates are downloaded again.",
@@ -65,7 +65,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-components", app: "Windows", title: "Component store (WinSxS)",
-            kind: InsightKind.SystemReserved, risk: RiskLevel.Dangerous,
+            kind: InsightKind.SystemFile, risk: RiskLevel.Review,
             paths: new[] { @"%WINDIR%\WinSxS" },
             what: "Windows components and superseded versions kept for updates and repairs. Sizes are overstated because many files are hard links.",
             ifRemoved: "Never delete files here manually; it can break Windows Update and repair.",
@@ -74,7 +74,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-installer", app: "Windows", title: "Windows Installer cache",
-            kind: InsightKind.InstallerCache, risk: RiskLevel.Critical,
+            kind: InsightKind.InstallerCache, risk: RiskLevel.Protected,
             paths: new[] { @"%WINDIR%\Installer" },
             what: "Copies of installers Windows needs to repair, update or uninstall programs.",
             ifRemoved: "Programs may become impossible to update or uninstall.",
@@ -82,7 +82,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-package-cache", app: "Windows", title: "Installer package cache",
-            kind: InsightKind.InstallerCache, risk: RiskLevel.Critical,
+            kind: InsightKind.InstallerCache, risk: RiskLevel.Protected,
             paths: new[] { @"%PROGRAMDATA%\Package Cache", @"%LOCALAPPDATA%\Package Cache" },
             what: "Setup bundles (Visual C++ runtimes, SDKs, Visual Studio parts) kept for repair and uninstall.",
             ifRemoved: "Related programs may fail to repair, update or uninstall.",
@@ -98,7 +98,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-temp-system", app: "Windows", title: "Windows temporary files",
-            kind: InsightKind.TemporaryFiles, risk: RiskLevel.Caution,
+            kind: InsightKind.TemporaryFiles, risk: RiskLevel.LowRisk,
             paths: new[] { @"%WINDIR%\Temp" },
             what: "Scratch files created by Windows services and installers.",
             ifRemoved: "Nothing you need; recent files may still be in use.",
@@ -155,7 +155,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "win-search-index", app: "Windows", title: "Search index",
-            kind: InsightKind.TemporaryFiles, risk: RiskLevel.Dangerous,
+            kind: InsightKind.TemporaryFiles, risk: RiskLevel.Review,
             paths: new[] { @"%PROGRAMDATA%\Microsoft\Search\Data" },
             what: "Index Windows Search uses to find files quickly.",
             ifRemoved: "Search is slow and incomplete until the index rebuilds.",
@@ -165,7 +165,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-vs-packages", app: "Visual Studio", title: "Visual Studio installer package cache",
-            kind: InsightKind.InstallerCache, risk: RiskLevel.Caution,
+            kind: InsightKind.InstallerCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%PROGRAMDATA%\Microsoft\VisualStudio\Packages" },
             what: "Copies of every Visual Studio component installer you have downloaded.",
             ifRemoved: "Visual Studio downloads packages again when you modify, repair or update it.",
@@ -173,7 +173,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-npm", app: "Node.js (npm)", title: "npm download cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\npm-cache" },
             what: "Every npm package version you have ever installed.",
             ifRemoved: "Packages are downloaded again on the next npm install.",
@@ -181,7 +181,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-yarn", app: "Node.js (Yarn)", title: "Yarn cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\Yarn\Cache" },
             what: "Yarn's offline package cache.",
             ifRemoved: "Packages are downloaded again on the next install.",
@@ -189,7 +189,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-pnpm", app: "Node.js (pnpm)", title: "pnpm store",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\pnpm\store" },
             what: "pnpm's shared package store, linked into your projects.",
             ifRemoved: "Pruning only removes packages no project references.",
@@ -205,7 +205,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-pip", app: "Python (pip)", title: "pip download cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\pip\Cache" },
             what: "Wheels and source packages pip has downloaded.",
             ifRemoved: "Packages are downloaded again when installed.",
@@ -213,7 +213,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-uv", app: "Python (uv)", title: "uv cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\uv\cache" },
             what: "uv's package and interpreter cache.",
             ifRemoved: "Downloaded again when needed.",
@@ -221,7 +221,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-conda", app: "Python (Conda)", title: "Conda package cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\anaconda3\pkgs", @"%USERPROFILE%\miniconda3\pkgs" },
             what: "Downloaded Conda package tarballs and unused extracted packages.",
             ifRemoved: "Your environments keep working; packages are downloaded again when needed.",
@@ -237,7 +237,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-nuget-packages", app: "NuGet / .NET", title: "NuGet global packages",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\.nuget\packages" },
             what: "Every NuGet package version your .NET projects have restored.",
             ifRemoved: "Packages are downloaded again on the next build or restore.",
@@ -245,7 +245,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-gradle-caches", app: "Gradle (Android/Java)", title: "Gradle caches",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\.gradle\caches" },
             what: "Downloaded dependencies, transformed artifacts and build caches for every Gradle version used.",
             ifRemoved: "The next Android/Java build is slower while dependencies are downloaded again.",
@@ -253,7 +253,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-gradle-wrapper", app: "Gradle (Android/Java)", title: "Old Gradle distributions",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\.gradle\wrapper\dists" },
             what: "Full Gradle versions downloaded by project wrappers; old versions are never removed.",
             ifRemoved: "A project downloads its Gradle version again on its next build.",
@@ -261,7 +261,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-maven", app: "Maven (Java)", title: "Maven local repository",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\.m2\repository" },
             what: "Every Maven dependency your Java projects have downloaded.",
             ifRemoved: "Dependencies are downloaded again on the next build.",
@@ -269,7 +269,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-cargo", app: "Rust (Cargo)", title: "Cargo registry cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\.cargo\registry" },
             what: "Downloaded crate sources and the crates.io index.",
             ifRemoved: "Crates are downloaded again on the next build.",
@@ -285,7 +285,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-go-mod", app: "Go", title: "Go module cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\go\pkg\mod" },
             what: "Downloaded Go module sources.",
             ifRemoved: "Modules are downloaded again when needed.",
@@ -293,7 +293,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-pub", app: "Flutter / Dart", title: "Pub package cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\Pub\Cache" },
             what: "Dart and Flutter packages used by your projects.",
             ifRemoved: "Run flutter pub get in each project to download them again.",
@@ -301,7 +301,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-android-images", app: "Android SDK", title: "Android emulator system images",
-            kind: InsightKind.VirtualDisk, risk: RiskLevel.Dangerous,
+            kind: InsightKind.VirtualDisk, risk: RiskLevel.Review,
             paths: new[] { @"%LOCALAPPDATA%\Android\Sdk\system-images" },
             what: "Android OS images used to create emulators; each API level is several GB.",
             ifRemoved: "Emulators using a removed image stop working until it is installed again.",
@@ -309,7 +309,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-android-avd", app: "Android SDK", title: "Android emulators (AVDs)",
-            kind: InsightKind.VirtualDisk, risk: RiskLevel.Dangerous,
+            kind: InsightKind.VirtualDisk, risk: RiskLevel.Review,
             paths: new[] { @"%USERPROFILE%\.android\avd" },
             what: "Virtual devices with their own storage, snapshots and installed apps.",
             ifRemoved: "Deleted emulators and their data are gone.",
@@ -317,7 +317,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-playwright", app: "Playwright", title: "Playwright browsers",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\ms-playwright" },
             what: "Chromium, Firefox and WebKit builds downloaded for browser tests, often several versions.",
             ifRemoved: "Run npx playwright install before the next test run.",
@@ -325,7 +325,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-cypress", app: "Cypress", title: "Cypress binaries",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\Cypress\Cache" },
             what: "Cypress test runner binaries, one per version used.",
             ifRemoved: "Downloaded again on the next npm install of Cypress.",
@@ -333,7 +333,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-puppeteer", app: "Puppeteer", title: "Puppeteer browsers",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%USERPROFILE%\.cache\puppeteer" },
             what: "Chrome builds downloaded by Puppeteer.",
             ifRemoved: "Downloaded again on the next install.",
@@ -341,7 +341,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-huggingface", app: "Hugging Face", title: "Downloaded AI models",
-            kind: InsightKind.ApplicationData, risk: RiskLevel.Dangerous,
+            kind: InsightKind.UserData, risk: RiskLevel.Review,
             paths: new[] { @"%USERPROFILE%\.cache\huggingface" },
             what: "Model weights and datasets downloaded by Python AI libraries.",
             ifRemoved: "Models are downloaded again (often many GB) the next time code uses them.",
@@ -349,7 +349,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-ollama", app: "Ollama", title: "Local AI models",
-            kind: InsightKind.ApplicationData, risk: RiskLevel.Dangerous,
+            kind: InsightKind.UserData, risk: RiskLevel.Review,
             paths: new[] { @"%USERPROFILE%\.ollama\models" },
             what: "Large language models you have pulled for local use.",
             ifRemoved: "Removed models must be pulled again.",
@@ -357,7 +357,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-jetbrains", app: "JetBrains IDEs", title: "JetBrains IDE caches",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\JetBrains\*\caches" },
             what: "Indexes and caches for each JetBrains IDE version, including versions you no longer use.",
             ifRemoved: "The IDE re-indexes projects on next open.",
@@ -365,7 +365,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-unity", app: "Unity", title: "Unity cache",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%LOCALAPPDATA%\Unity\cache" },
             what: "Downloaded Unity packages and asset store cache.",
             ifRemoved: "Downloaded again when a project needs them.",
@@ -373,7 +373,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-godot-templates", app: "Godot", title: "Godot export templates",
-            kind: InsightKind.DeveloperCache, risk: RiskLevel.Caution,
+            kind: InsightKind.DeveloperCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%APPDATA%\Godot\export_templates" },
             what: "Export templates for each Godot version you have exported with.",
             ifRemoved: "Download templates again before exporting with that version.",
@@ -381,7 +381,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-docker", app: "Docker Desktop", title: "Docker disk image",
-            kind: InsightKind.VirtualDisk, risk: RiskLevel.Dangerous,
+            kind: InsightKind.VirtualDisk, risk: RiskLevel.Review,
             paths: new[] { @"%LOCALAPPDATA%\Docker\wsl\disk\docker_data.vhdx", @"%LOCALAPPDATA%\Docker\wsl\data\ext4.vhdx" },
             what: "Virtual disk holding all Docker images, containers and volumes.",
             ifRemoved: "Never delete the file; all containers, images and volumes would be lost.",
@@ -390,7 +390,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "dev-wsl", app: "WSL", title: "WSL Linux distribution disks",
-            kind: InsightKind.VirtualDisk, risk: RiskLevel.Dangerous,
+            kind: InsightKind.VirtualDisk, risk: RiskLevel.Review,
             paths: new[] { @"%LOCALAPPDATA%\Packages\*\LocalState\ext4.vhdx" },
             what: "Virtual disks of installed Linux distributions. They grow but do not shrink on their own.",
             ifRemoved: "Never delete the file; the distribution and all its files would be lost.",
@@ -403,21 +403,21 @@ public static class StorageKnowledgeBase
             var id = folder.ToLowerInvariant();
             rules.Add(Rule(
                 id: $"editor-{id}-vsix", app: app, title: $"{app} extension installers",
-                kind: InsightKind.Cache, risk: RiskLevel.Safe,
+                kind: InsightKind.AppCache, risk: RiskLevel.Safe,
                 paths: new[] { $@"%APPDATA%\{folder}\CachedExtensionVSIXs" },
                 what: "Copies of extension packages kept after they were installed.",
                 ifRemoved: "Installed extensions keep working.",
                 how: $"Close {app} and delete the folder."));
             rules.Add(Rule(
                 id: $"editor-{id}-cache", app: app, title: $"{app} caches",
-                kind: InsightKind.Cache, risk: RiskLevel.Safe,
+                kind: InsightKind.AppCache, risk: RiskLevel.Safe,
                 paths: new[] { $@"%APPDATA%\{folder}\Cache", $@"%APPDATA%\{folder}\CachedData", $@"%APPDATA%\{folder}\Code Cache", $@"%APPDATA%\{folder}\GPUCache", $@"%APPDATA%\{folder}\Service Worker\CacheStorage" },
                 what: "Compiled code and web caches, including leftovers from older versions.",
                 ifRemoved: "Rebuilt automatically; the next start may be a little slower.",
                 how: $"Close {app} and delete the folders."));
             rules.Add(Rule(
                 id: $"editor-{id}-workspaces", app: app, title: $"{app} workspace history",
-                kind: InsightKind.ApplicationData, risk: RiskLevel.Dangerous,
+                kind: InsightKind.UserData, risk: RiskLevel.Review,
                 paths: new[] { $@"%APPDATA%\{folder}\User\workspaceStorage" },
                 what: "Per-folder state (and AI chat history) for every project ever opened, including deleted projects.",
                 ifRemoved: "Opened projects lose local UI state and chat history.",
@@ -425,7 +425,7 @@ public static class StorageKnowledgeBase
         }
         rules.Add(Rule(
             id: "editor-vscode-extensions", app: "Visual Studio Code", title: "VS Code extensions",
-            kind: InsightKind.ApplicationData, risk: RiskLevel.Dangerous,
+            kind: InsightKind.UserData, risk: RiskLevel.Review,
             paths: new[] { @"%USERPROFILE%\.vscode\extensions", @"%USERPROFILE%\.cursor\extensions" },
             what: "Installed editor extensions; some bundle language servers or runtimes of several hundred MB.",
             ifRemoved: "Uninstalled extensions stop working.",
@@ -435,7 +435,7 @@ public static class StorageKnowledgeBase
 
         rules.Add(Rule(
             id: "app-updaters", app: "Electron apps", title: "Downloaded app updates",
-            kind: InsightKind.Cache, risk: RiskLevel.Safe,
+            kind: InsightKind.AppCache, risk: RiskLevel.Safe,
             paths: new[] { @"%LOCALAPPDATA%\*-updater" },
             what: "Update installers downloaded in the background by Electron apps (Cursor, Kiro, Lunar Client and others).",
             ifRemoved: "Apps download the update again if it is still needed.",
@@ -454,7 +454,7 @@ public static class StorageKnowledgeBase
         }
         rules.Add(Rule(
             id: "browser-chrome-ai-model", app: "Google Chrome", title: "Chrome on-device AI model",
-            kind: InsightKind.Cache, risk: RiskLevel.Dangerous,
+            kind: InsightKind.AppCache, risk: RiskLevel.Review,
             paths: new[] { @"%LOCALAPPDATA%\Google\Chrome\User Data\OptGuideOnDeviceModel" },
             what: "Gemini Nano model Chrome downloads for built-in AI features.",
             ifRemoved: "Chrome downloads it again unless its on-device AI features are turned off.",
@@ -468,63 +468,63 @@ public static class StorageKnowledgeBase
             how: "Firefox: Settings > Privacy & Security > Cookies and Site Data > Clear Data > Cached Web Content."));
         rules.Add(Rule(
             id: "app-discord", app: "Discord", title: "Discord cache and old versions",
-            kind: InsightKind.Cache, risk: RiskLevel.Safe,
+            kind: InsightKind.AppCache, risk: RiskLevel.Safe,
             paths: new[] { @"%APPDATA%\discord\Cache", @"%APPDATA%\discord\Code Cache", @"%APPDATA%\discord\GPUCache", @"%LOCALAPPDATA%\Discord\packages" },
             what: "Cached images/media and installers of previous Discord versions.",
             ifRemoved: "Rebuilt automatically.",
             how: "Quit Discord from the tray, then delete the folders."));
         rules.Add(Rule(
             id: "app-slack", app: "Slack", title: "Slack cache",
-            kind: InsightKind.Cache, risk: RiskLevel.Safe,
+            kind: InsightKind.AppCache, risk: RiskLevel.Safe,
             paths: new[] { @"%APPDATA%\Slack\Cache", @"%APPDATA%\Slack\Code Cache", @"%APPDATA%\Slack\Service Worker\CacheStorage", @"%LOCALAPPDATA%\slack\packages" },
             what: "Cached files and installers of previous Slack versions.",
             ifRemoved: "Rebuilt automatically.",
             how: "Slack: Help > Troubleshooting > Clear Cache and Restart."));
         rules.Add(Rule(
             id: "app-spotify", app: "Spotify", title: "Spotify offline cache",
-            kind: InsightKind.Cache, risk: RiskLevel.Safe,
+            kind: InsightKind.AppCache, risk: RiskLevel.Safe,
             paths: new[] { @"%LOCALAPPDATA%\Spotify\Storage", @"%LOCALAPPDATA%\Spotify\Data" },
             what: "Streamed songs cached to save bandwidth.",
             ifRemoved: "Songs stream again. Downloaded playlists are kept in a separate location.",
             how: "Spotify: Settings > Storage > Clear cache."));
         rules.Add(Rule(
             id: "app-filmora-render", app: "Wondershare Filmora", title: "Filmora render previews",
-            kind: InsightKind.Cache, risk: RiskLevel.Caution,
+            kind: InsightKind.AppCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%APPDATA%\Wondershare\Wondershare Filmora\Render" },
             what: "Preview render files generated while editing timelines.",
             ifRemoved: "Timelines render previews again when you play them. Your projects and exports are not affected.",
             how: "Filmora: Preferences > Performance > clear render files, or delete the folder while Filmora is closed."));
         rules.Add(Rule(
             id: "app-filmora-downloads", app: "Wondershare Filmora", title: "Filmora downloaded effects",
-            kind: InsightKind.Cache, risk: RiskLevel.Dangerous,
+            kind: InsightKind.AppCache, risk: RiskLevel.Review,
             paths: new[] { @"%APPDATA%\Wondershare\Wondershare Filmora\Download" },
             what: "Effects, templates and stock media downloaded from Filmora's library.",
             ifRemoved: "Projects using them download them again when opened.",
             how: "Delete the folder while Filmora is closed if you no longer use these assets."));
         rules.Add(Rule(
             id: "app-adobe-media-cache", app: "Adobe Premiere / After Effects", title: "Adobe media cache",
-            kind: InsightKind.Cache, risk: RiskLevel.Caution,
+            kind: InsightKind.AppCache, risk: RiskLevel.LowRisk,
             paths: new[] { @"%APPDATA%\Adobe\Common\Media Cache Files", @"%APPDATA%\Adobe\Common\Media Cache" },
             what: "Conformed audio and indexed media for projects you have opened.",
             ifRemoved: "Media is re-indexed when a project opens.",
             how: "Premiere Pro: Preferences > Media Cache > Delete Unused."));
         rules.Add(Rule(
             id: "game-steam-shaders", app: "Steam", title: "Steam shader pre-cache",
-            kind: InsightKind.Cache, risk: RiskLevel.Safe,
+            kind: InsightKind.AppCache, risk: RiskLevel.Safe,
             paths: new[] { @"%ProgramFiles(x86)%\Steam\steamapps\shadercache" },
             what: "Pre-compiled shaders downloaded for your games.",
             ifRemoved: "Shaders are rebuilt or downloaded again when games launch.",
             how: "Steam: Settings > Downloads > Shader Pre-Caching, or delete the folder while Steam is closed."));
         rules.Add(Rule(
             id: "game-minecraft", app: "Minecraft", title: "Minecraft Java data",
-            kind: InsightKind.ApplicationData, risk: RiskLevel.Dangerous,
+            kind: InsightKind.UserData, risk: RiskLevel.Review,
             paths: new[] { @"%APPDATA%\.minecraft" },
             what: "Game versions, assets, mods, screenshots, replays, backups and your worlds (saves).",
             ifRemoved: "Worlds in the saves folder are lost unless backed up.",
             how: "Review replay_recordings, backup and old versions; keep saves you want."));
         rules.Add(Rule(
             id: "user-downloads", app: "Your files", title: "Downloads folder",
-            kind: InsightKind.ApplicationData, risk: RiskLevel.Dangerous,
+            kind: InsightKind.UserData, risk: RiskLevel.Review,
             paths: new[] { @"%USERPROFILE%\Downloads" },
             what: "Files you downloaded, often including old installers and archives.",
             ifRemoved: "These are your files; only you can decide.",
