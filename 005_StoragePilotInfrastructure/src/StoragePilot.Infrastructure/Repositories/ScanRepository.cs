@@ -47,7 +47,7 @@ public class ScanRepository : IScanRepository
         await db.SaveChangesAsync(ct);
     }
 
-    public async Task<IReadOnlyList<(DateTime Timestamp, long TotalUsedBytes, long TotalFreeBytes)>> GetRecentScanHistoryAsync(int limit = 10, CancellationToken ct = default)
+    public async Task<IReadOnlyList<(DateTime ScanTimestamp, long TotalBytes, long UsedBytes)>> GetRecentScanHistoryAsync(int limit = 10, CancellationToken ct = default)
     {
         await using var db = await _contextFactory.CreateDbContextAsync(ct);
         
@@ -60,6 +60,6 @@ public class ScanRepository : IScanRepository
             .Select(s => new { s.Timestamp, s.TotalUsedBytes, s.TotalFreeBytes })
             .ToListAsync(ct);
 
-        return sessions.Select(s => (s.Timestamp, s.TotalUsedBytes, s.TotalFreeBytes)).ToList();
+        return sessions.Select(s => (s.Timestamp, s.TotalUsedBytes + s.TotalFreeBytes, s.TotalUsedBytes)).ToList();
     }
 }

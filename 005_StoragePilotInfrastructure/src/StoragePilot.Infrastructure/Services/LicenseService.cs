@@ -82,7 +82,7 @@ public sealed class LicenseService : ILicenseService
             return true;
 
         RefreshExpiryState();
-        return _currentState == LicenseState.Premium && _signedFeatures.Contains(flag);
+        return _currentState == LicenseState.Pro && _signedFeatures.Contains(flag);
     }
 
     public async Task<bool> ActivateLicenseAsync(string key, CancellationToken ct = default)
@@ -95,7 +95,7 @@ public sealed class LicenseService : ILicenseService
 
         var trimmed = key.Trim();
         var validation = _verifier.Validate(trimmed, DateTimeOffset.UtcNow);
-        if (!validation.IsValid || validation.State != LicenseState.Premium || validation.Payload is null)
+        if (!validation.IsValid || validation.State != LicenseState.Pro || validation.Payload is null)
         {
             _statusMessage = validation.Message;
             return false;
@@ -115,7 +115,7 @@ public sealed class LicenseService : ILicenseService
         }
 
         license.LicenseKey = trimmed;
-        license.State = LicenseState.Premium;
+        license.State = LicenseState.Pro;
         license.ActivatedAt = DateTime.UtcNow;
         license.ExpiresAt = validation.Payload.ExpiresAtUtc?.UtcDateTime;
 
@@ -153,7 +153,7 @@ public sealed class LicenseService : ILicenseService
         _currentState = validation.State;
         _statusMessage = validation.Message;
 
-        if (validation.IsValid && validation.State == LicenseState.Premium)
+        if (validation.IsValid && validation.State == LicenseState.Pro)
         {
             foreach (var feature in validation.EnabledFeatures)
                 _signedFeatures.Add(feature);
@@ -162,7 +162,7 @@ public sealed class LicenseService : ILicenseService
 
     private void RefreshExpiryState()
     {
-        if (_currentState is not LicenseState.Premium || _currentLicense?.ExpiresAtUtc is not { } expiry)
+        if (_currentState is not LicenseState.Pro || _currentLicense?.ExpiresAtUtc is not { } expiry)
             return;
 
         if (expiry <= DateTimeOffset.UtcNow)

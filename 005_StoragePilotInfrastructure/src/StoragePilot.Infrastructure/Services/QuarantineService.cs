@@ -256,11 +256,11 @@ namespace StoragePilot.Infrastructure.Services
                         await Task.Run(() => File.Delete(originalPath)).ConfigureAwait(false);
                     }
 
-                    entity.State = QuarantineState.Quarantined;
+                    entity.State = QuarantineState.Active;
                     entity.CanRestore = true;
                     await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
 
-                    item.State = QuarantineState.Quarantined;
+                    item.State = QuarantineState.Active;
                     item.CanRestore = true;
                     return item;
                 }
@@ -316,14 +316,14 @@ namespace StoragePilot.Infrastructure.Services
                 bool backupExists = File.Exists(record.QuarantinePath);
                 bool originalExists = File.Exists(record.OriginalPath) || Directory.Exists(record.OriginalPath);
 
-                if (!backupExists && (record.State == QuarantineState.Pending || record.State == QuarantineState.Quarantined))
+                if (!backupExists && (record.State == QuarantineState.Pending || record.State == QuarantineState.Active))
                 {
-                    record.State = QuarantineState.Failed;
+                    record.State = QuarantineState.Corrupted;
                     record.CanRestore = false;
                 }
                 else if (record.State == QuarantineState.Pending && backupExists && !originalExists)
                 {
-                    record.State = QuarantineState.Quarantined;
+                    record.State = QuarantineState.Active;
                     record.CanRestore = true;
                 }
             }
@@ -339,7 +339,7 @@ namespace StoragePilot.Infrastructure.Services
             var record = await db.QuarantineRecords.FirstOrDefaultAsync(r => r.Id == quarantineItemId, ct).ConfigureAwait(false);
             if (record == null) return false;
             if (record.State == QuarantineState.Restored) return true;
-            if (record.State != QuarantineState.Quarantined && record.State != QuarantineState.Restorable)
+            if (record.State != QuarantineState.Active)
                 return false;
             if (!record.CanRestore)
                 return false;
@@ -358,7 +358,7 @@ namespace StoragePilot.Infrastructure.Services
                     ct).ConfigureAwait(false);
                 if (!decryptSucceeded)
                 {
-                    record.State = QuarantineState.Failed;
+                    record.State = QuarantineState.Corrupted;
                     record.CanRestore = false;
                     await db.SaveChangesAsync(ct).ConfigureAwait(false);
                     return false;
@@ -377,7 +377,7 @@ namespace StoragePilot.Infrastructure.Services
             }
             catch
             {
-                record.State = QuarantineState.Failed;
+                record.State = QuarantineState.Corrupted;
                 record.CanRestore = false;
                 await db.SaveChangesAsync(ct).ConfigureAwait(false);
                 throw;
@@ -868,7 +868,7 @@ namespace StoragePilot.Infrastructure.Services
                 QuarantinedAt = r.QuarantinedAt,
                 ExpiresAt = r.ExpiresAt,
                 Category = r.Category,
-                CanRestore = r.CanRestore && r.State == QuarantineState.Quarantined
+                CanRestore = r.CanRestore && r.State == QuarantineState.Active
             }).ToList();
         }
 
@@ -880,7 +880,7 @@ namespace StoragePilot.Infrastructure.Services
             foreach (var item in items)
             {
                 ct.ThrowIfCancellationRequested();
-                if (item.State == QuarantineState.Quarantined && (now - item.QuarantinedAt) > retentionPeriod)
+                if (item.State == QuarantineState.Active && (now - item.QuarantinedAt) > retentionPeriod)
                 {
                     await PurgeAsync(item.Id, ct).ConfigureAwait(false);
                 }

@@ -16,9 +16,9 @@ public class RecommendationEngine : IRecommendationEngine
 
         // 1. Temp files recommendation
         var tempCleanups = potentialCleanups
-            .Where(c => c.Category == CleanupCategory.UserTemporaryFiles ||
-                        c.Category == CleanupCategory.WindowsTemporaryFiles ||
-                        c.Category == CleanupCategory.ApplicationTemporaryFiles)
+            .Where(c => c.Category == CleanupCategory.UserTemp ||
+                        c.Category == CleanupCategory.WindowsTemp ||
+                        c.Category == CleanupCategory.AppCache)
             .ToList();
 
         long tempSize = tempCleanups.Sum(c => c.SizeBytes);
@@ -61,7 +61,7 @@ public class RecommendationEngine : IRecommendationEngine
                 Title = "Reclaim Inactive Developer Caches & Build Artifacts",
                 Description = $"{developerProjects.Count} developer projects found with rebuildable dependency caches or build output.",
                 PotentialRecoveryBytes = devReclaimable,
-                RiskLevel = RiskLevel.Low,
+                RiskLevel = RiskLevel.LowRisk,
                 Reason = "Dependencies and outputs can be regenerated with package managers or build tools.",
                 ActionLabel = "Review",
                 Category = "Developer Storage"
@@ -81,7 +81,7 @@ public class RecommendationEngine : IRecommendationEngine
                         Title = $"Drive {drive.Name} is running low on space",
                         Description = $"Only {drive.FormattedFreeSpace} ({freePercent:F1}%) remaining on {drive.Name}.",
                         PotentialRecoveryBytes = 0,
-                        RiskLevel = RiskLevel.Medium,
+                        RiskLevel = RiskLevel.Review,
                         Reason = "Operating systems and applications require free drive space for paging and updates.",
                         ActionLabel = "Analyze Drive",
                         Category = "Drive Space"

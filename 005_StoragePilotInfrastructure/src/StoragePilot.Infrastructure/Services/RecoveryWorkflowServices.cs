@@ -102,13 +102,13 @@ public sealed class RecoveryWorkflowService : IRecoveryWorkflowService
             };
         }
 
-        if (item.State != QuarantineState.Quarantined || !item.CanRestore)
+        if (item.State != QuarantineState.Active || !item.CanRestore)
         {
             return new RecoveryRestoreResult
             {
                 Status = item.State == QuarantineState.Corrupted
                     ? RecoveryRestoreStatus.Corrupted
-                    : RecoveryRestoreStatus.NotRestorable,
+                    : RecoveryRestoreStatus.NotActive,
                 DestinationPath = item.OriginalPath,
                 Message = item.State == QuarantineState.Pending
                     ? "This item is Pending after an interrupted operation and must be reviewed first."
@@ -123,7 +123,7 @@ public sealed class RecoveryWorkflowService : IRecoveryWorkflowService
         {
             return new RecoveryRestoreResult
             {
-                Status = RecoveryRestoreStatus.DestinationOccupied,
+                Status = RecoveryRestoreStatus.Collision,
                 DestinationPath = item.OriginalPath,
                 Message = "The original location already contains a file or folder. StoragePilot will not overwrite it."
             };
@@ -133,7 +133,7 @@ public sealed class RecoveryWorkflowService : IRecoveryWorkflowService
         {
             return new RecoveryRestoreResult
             {
-                Status = RecoveryRestoreStatus.Restored,
+                Status = RecoveryRestoreStatus.Success,
                 DestinationPath = item.OriginalPath,
                 Message = "Item restored to its original location."
             };
@@ -181,7 +181,7 @@ public sealed class RecoveryWorkflowService : IRecoveryWorkflowService
     {
         var now = DateTime.UtcNow;
         var expired = (await _vault.GetQuarantinedItemsAsync(ct).ConfigureAwait(false))
-            .Where(i => i.State == QuarantineState.Quarantined && i.ExpiresAt <= now)
+            .Where(i => i.State == QuarantineState.Active && i.ExpiresAt <= now)
             .ToList();
 
         var deleted = 0;

@@ -280,7 +280,7 @@ public sealed class SignedLicenseTokenVerifier : ILicenseTokenVerifier
         return new LicenseValidationResult
         {
             IsValid = true,
-            State = LicenseState.Valid,
+            State = LicenseState.Pro,
             Code = "valid",
             Message = "Signed Pro license verified.",
             Payload = payload,
