@@ -123,7 +123,7 @@ public class BrowserCacheCleanupProvider : ICleanupProvider
                     catch { } // Ignore individually locked files inside browser cache
                 }
 
-                result.Status = CleanupItemStatus.Deleted;
+                result.Status = CleanupItemStatus.Success;
                 result.BytesFreed = totalFreed;
             }
         }

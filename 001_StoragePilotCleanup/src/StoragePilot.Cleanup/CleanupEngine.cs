@@ -174,7 +174,7 @@ public class CleanupEngine : ICleanupEngine
 
             switch (result.Status)
             {
-                case CleanupItemStatus.Deleted:
+                case CleanupItemStatus.Success:
                     summary.SuccessfulCount++;
                     summary.TotalBytesRecovered += result.BytesFreed;
                     break;

@@ -46,7 +46,7 @@ public class RecycleBinCleanupProvider : ICleanupProvider
             var success = WindowsStorageInterop.EmptyRecycleBin();
             if (success)
             {
-                result.Status = CleanupItemStatus.Deleted;
+                result.Status = CleanupItemStatus.Success;
                 result.BytesFreed = item.SizeBytes;
             }
             else

@@ -117,7 +117,7 @@ public class SafetyEngine : ISafetyEngine
 
         // 1. Check drive root
         var rootPath = Path.GetPathRoot(normalizedPath);
-        if (rootPath?.TrimEnd('\\', '/') == normalizedPath)
+        if (rootPath?.TrimEnd('\\', '/') == normalizedPath.TrimEnd('\\', '/'))
         {
             return true; // Cannot delete drive root (e.g. C:\)
         }
@@ -209,17 +209,15 @@ public class SafetyEngine : ISafetyEngine
         // Base category risk mapping
         return category switch
         {
-            CleanupCategory.CurrentUserTempFiles => RiskLevel.Safe,
-            CleanupCategory.WindowsTempFiles => RiskLevel.Safe,
+            CleanupCategory.UserTemp => RiskLevel.Safe,
+            CleanupCategory.WindowsTemp => RiskLevel.Safe,
             CleanupCategory.RecycleBin => RiskLevel.Safe,
-            CleanupCategory.Thumbnails => RiskLevel.Safe,
+            CleanupCategory.WindowsCache => RiskLevel.Safe,
             CleanupCategory.BrowserCache => RiskLevel.Safe,
-            CleanupCategory.DiscordCache => RiskLevel.Low,
-            CleanupCategory.NpmCache => RiskLevel.Low,
-            CleanupCategory.PipCache => RiskLevel.Low,
-            CleanupCategory.NuGetCache => RiskLevel.Low,
-            CleanupCategory.DockerImages => RiskLevel.Review,
-            CleanupCategory.LargeUnusedFiles => RiskLevel.Review,
+            CleanupCategory.AppCache => RiskLevel.LowRisk,
+            CleanupCategory.PackageCache => RiskLevel.LowRisk,
+            CleanupCategory.DockerData => RiskLevel.Review,
+            CleanupCategory.LargeFiles => RiskLevel.Review,
             _ => RiskLevel.Review
         };
     }

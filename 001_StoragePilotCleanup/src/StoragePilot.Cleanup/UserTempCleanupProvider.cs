@@ -11,7 +11,7 @@ public class UserTempCleanupProvider : ICleanupProvider
 
     public string ProviderId => "UserTempProvider";
     public string DisplayName => "User Temporary Files";
-    public CleanupCategory Category => CleanupCategory.UserTempFiles;
+    public CleanupCategory Category => CleanupCategory.UserTemp;
 
     public UserTempCleanupProvider(ISafetyEngine safetyEngine)
     {
@@ -86,7 +86,7 @@ public class UserTempCleanupProvider : ICleanupProvider
                 var preDeleteLength = fileInfo.Length;
 
                 File.Delete(item.Path);
-                result.Status = CleanupItemStatus.Deleted;
+                result.Status = CleanupItemStatus.Success;
                 result.BytesFreed = preDeleteLength;
             }
             else if (Directory.Exists(item.Path))
@@ -98,7 +98,7 @@ public class UserTempCleanupProvider : ICleanupProvider
                     return Task.FromResult(result);
                 }
                 Directory.Delete(item.Path, recursive: true);
-                result.Status = CleanupItemStatus.Deleted;
+                result.Status = CleanupItemStatus.Success;
                 result.BytesFreed = item.SizeBytes;
             }
             else

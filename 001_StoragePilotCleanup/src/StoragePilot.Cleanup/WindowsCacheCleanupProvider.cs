@@ -11,7 +11,7 @@ public class WindowsCacheCleanupProvider : ICleanupProvider
 
     public string ProviderId => "WindowsCacheProvider";
     public string DisplayName => "Windows Diagnostic & Crash Caches";
-    public CleanupCategory Category => CleanupCategory.WindowsTempFiles;
+    public CleanupCategory Category => CleanupCategory.WindowsTemp;
 
     public WindowsCacheCleanupProvider(ISafetyEngine safetyEngine)
     {
@@ -46,7 +46,7 @@ public class WindowsCacheCleanupProvider : ICleanupProvider
                             DisplayName = $"Crash Dump ({file.Name})",
                             Category = Category,
                             SizeBytes = file.Length,
-                            RiskLevel = RiskLevel.Moderate,
+                            RiskLevel = RiskLevel.Review,
                             Reason = "Crash memory dump generated during previous application crashes.",
                             Provider = ProviderId,
                             CanDelete = true,
@@ -89,7 +89,7 @@ public class WindowsCacheCleanupProvider : ICleanupProvider
                 var preDeleteLength = fileInfo.Length;
 
                 File.Delete(item.Path);
-                result.Status = CleanupItemStatus.Deleted;
+                result.Status = CleanupItemStatus.Success;
                 result.BytesFreed = preDeleteLength;
             }
         }

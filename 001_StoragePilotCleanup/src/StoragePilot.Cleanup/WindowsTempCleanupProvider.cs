@@ -20,7 +20,7 @@ public sealed class WindowsTempCleanupProvider : ICleanupProvider
 
     public string ProviderId => "WindowsTempProvider";
     public string DisplayName => "Stale Windows Temporary Files";
-    public CleanupCategory Category => CleanupCategory.WindowsTempFiles;
+    public CleanupCategory Category => CleanupCategory.WindowsTemp;
 
     public WindowsTempCleanupProvider(ISafetyEngine safetyEngine)
     {
@@ -111,7 +111,7 @@ public sealed class WindowsTempCleanupProvider : ICleanupProvider
 
                 var length = info.Length;
                 info.Delete();
-                result.Status = CleanupItemStatus.Succeeded;
+                result.Status = CleanupItemStatus.Success;
                 result.BytesFreed = length;
             }
             else
@@ -121,12 +121,12 @@ public sealed class WindowsTempCleanupProvider : ICleanupProvider
         }
         catch (UnauthorizedAccessException ex)
         {
-            result.Status = CleanupItemStatus.AccessDenied;
+            result.Status = CleanupItemStatus.PermissionDenied;
             result.ErrorMessage = ex.Message;
         }
         catch (IOException ex)
         {
-            result.Status = CleanupItemStatus.InUse;
+            result.Status = CleanupItemStatus.Locked;
             result.ErrorMessage = ex.Message;
         }
         catch (OperationCanceledException)
