@@ -196,7 +196,7 @@ public class SafetyEngine : ISafetyEngine
     private static bool ContainsAlternateDataStream(string path)
     {
         // ADS file names contain a colon after the drive letter / root separator.
-        return path.IndexOf(':', 2) >= 0; // ignore colon inside drive letter (index 1)
+        return path.Length > 2 && path.IndexOf(':', 2) >= 0; // ignore colon inside drive letter (index 1)
     }
 
     public RiskLevel EvaluateRisk(string path, CleanupCategory category)
