@@ -234,7 +234,7 @@ public partial class CleanupViewModel : BaseViewModel
         else if (FilterRisk == "Low Risk")
             query = query.Where(i => i.RiskLevel == RiskLevel.LowRisk);
         else if (FilterRisk == "Review")
-            query = query.Where(i => i.RiskLevel == RiskLevel.Moderate);
+            query = query.Where(i => i.RiskLevel == RiskLevel.Review);
 
         foreach (var item in query)
         {

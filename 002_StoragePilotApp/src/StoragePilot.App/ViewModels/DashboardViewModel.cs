@@ -41,9 +41,6 @@ public partial class DashboardViewModel : BaseViewModel
     [ObservableProperty]
     private long _temporaryFilesBytes;
 
-    [ObservableProperty]
-    private int _progressPercentage;
-
     public ObservableCollection<DriveInfoModel> Drives { get; } = new();
     public ObservableCollection<RecommendationItem> Recommendations { get; } = new();
 
@@ -135,7 +132,7 @@ public partial class DashboardViewModel : BaseViewModel
                 .Sum(c => c.SizeBytes);
 
             TemporaryFilesBytes = cleanups
-                .Where(c => c.Category == CleanupCategory.TemporaryFiles)
+                .Where(c => c.Category is CleanupCategory.UserTemp or CleanupCategory.WindowsTemp)
                 .Sum(c => c.SizeBytes);
 
             RecycleBinBytes = cleanups

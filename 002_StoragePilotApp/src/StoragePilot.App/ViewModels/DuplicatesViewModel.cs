@@ -103,7 +103,7 @@ public partial class DuplicatesViewModel : BaseViewModel
         {
             var groups = await _duplicateDetector.FindDuplicatesAsync(
                 searchRoot,
-                minFileSize: 1048576,
+                minSizeBytes: 1048576,
                 progress,
                 cancellationToken);
 

@@ -84,6 +84,7 @@ public partial class LargeFilesViewModel : BaseViewModel
         SearchPath = preset switch
         {
             "Downloads" => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"),
+            "Desktop" => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             "UserProfile" => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             "Videos" => Environment.GetFolderPath(Environment.SpecialFolder.MyVideos),
             "Documents" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),

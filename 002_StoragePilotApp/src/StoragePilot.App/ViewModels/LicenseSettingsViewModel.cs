@@ -96,10 +96,10 @@ public partial class LicenseSettingsViewModel : BaseViewModel
 
     private void RefreshFromService()
     {
-        IsActivated = _licenseService.CurrentState == LicenseState.Licensed;
+        IsActivated = _licenseService.CurrentState == LicenseState.Pro;
         LicenseStatus = _licenseService.CurrentState switch
         {
-            LicenseState.Licensed => "Pro — signed license verified",
+            LicenseState.Pro => "Pro — signed license verified",
             LicenseState.Expired => "License expired — Free features remain available",
             LicenseState.Invalid => "Stored license is invalid — Free features remain available",
             _ => "Free Edition"

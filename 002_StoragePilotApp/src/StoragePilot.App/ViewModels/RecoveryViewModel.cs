@@ -82,7 +82,7 @@ public partial class RecoveryViewModel : BaseViewModel
             else
             {
                 StatusMessage = result.Message;
-                if (result.Status == RecoveryRestoreStatus.DestinationOccupied)
+                if (result.Status == RecoveryRestoreStatus.Collision)
                 {
                     await ReloadItemsAsync();
                 }
@@ -216,7 +216,7 @@ public partial class RecoveryViewModel : BaseViewModel
     {
         PendingCount = QuarantinedItems.Count(item => item.State == QuarantineState.Pending);
         ExpiredCount = QuarantinedItems.Count(item =>
-            item.State == QuarantineState.Quarantined && item.ExpiresAt <= DateTime.UtcNow);
+            item.State == QuarantineState.Active && item.ExpiresAt <= DateTime.UtcNow);
         OnPropertyChanged(nameof(HasPendingItems));
         OnPropertyChanged(nameof(HasExpiredItems));
     }

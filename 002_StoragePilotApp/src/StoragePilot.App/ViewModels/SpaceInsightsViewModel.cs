@@ -111,8 +111,8 @@ public partial class SpaceInsightsViewModel : BaseViewModel
                 Category = insight.Rule.Kind == InsightKind.Downloads
                     ? CleanupCategory.Downloads
                     : insight.Rule.Kind == InsightKind.InstalledApps
-                        ? CleanupCategory.Temp
-                        : CleanupCategory.CacheFolder,
+                        ? CleanupCategory.UserTemp
+                        : CleanupCategory.AppCache,
                 RiskLevel = insight.Risk,
                 Reason = insight.WhatItIs,
                 Provider = KnownCacheProviderId,
@@ -131,7 +131,7 @@ public partial class SpaceInsightsViewModel : BaseViewModel
         {
             var summary = await _cleanupEngine.ExecuteCleanupAsync(
                 itemsByInsight.Values.SelectMany(items => items).ToList(),
-                ignoreRiskFilter: false,
+                useQuarantine: false,
                 progress,
                 _cts.Token);
 
@@ -177,7 +177,7 @@ public partial class SpaceInsightsViewModel : BaseViewModel
         {
             var outcome = await _appUninstaller.UninstallAsync(footprint.App, CancellationToken.None);
             StatusMessage = outcome.Message;
-            if (outcome.Status == AppUninstallStatus.Launched) Apps.Remove(footprint);
+            if (outcome.Status == AppUninstallStatus.UninstallerLaunched) Apps.Remove(footprint);
         }
         catch (Exception ex)
         {
@@ -317,7 +317,7 @@ public partial class SpaceInsightsViewModel : BaseViewModel
         Fill(SafeItems, report.Insights.Where(i => i.Risk == RiskLevel.Safe));
         Fill(RedownloadItems, report.Insights.Where(i => i.Risk == RiskLevel.LowRisk));
         Fill(ReviewItems, report.Insights.Where(i => i.Risk == RiskLevel.Review));
-        Fill(LeaveAloneItems, report.Insights.Where(i => i.Risk == RiskLevel.DoNotRemove));
+        Fill(LeaveAloneItems, report.Insights.Where(i => i.Risk == RiskLevel.Protected));
         Fill(Apps, report.Apps.Take(MaxAppsShown));
 
         SafeTotal = DriveInfoModel.FormatBytes(report.SafeBytes);

@@ -24,7 +24,7 @@ public sealed partial class DeveloperPage : Page
     {
         try
         {
-            var folderPath = await _folderPicker.PickFolderAsync(Windows.Storage.Pickers.PickerLocationId.ComputerFolder);
+            var folderPath = await _folderPicker.PickFolderAsync(global::Windows.Storage.Pickers.PickerLocationId.ComputerFolder);
             if (!string.IsNullOrWhiteSpace(folderPath))
             {
                 ViewModel.SearchDirectory = folderPath;

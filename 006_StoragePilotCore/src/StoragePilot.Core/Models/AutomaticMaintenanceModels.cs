@@ -16,7 +16,7 @@ public static class AutomaticMaintenancePolicy
 {
     public static bool ShouldClean(CleanupItem item, AutomaticMaintenanceOptions options, DateTime utcNow)
     {
-        if (item.IsProtected || item.RiskLevel != RiskLevel.LowRisk || !item.CanDelete)
+        if (item.IsProtected || item.RiskLevel != RiskLevel.Safe || !item.CanDelete)
         {
             return false;
         }

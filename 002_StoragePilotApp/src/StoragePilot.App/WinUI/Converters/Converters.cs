@@ -28,9 +28,9 @@ public class RiskToBrushConverter : IValueConverter
         {
             return risk switch
             {
-                RiskLevel.Low => new SolidColorBrush(Colors.MediumSeaGreen),
-                RiskLevel.Medium => new SolidColorBrush(Colors.DarkOrange),
-                RiskLevel.High => new SolidColorBrush(Colors.IndianRed),
+                RiskLevel.Safe => new SolidColorBrush(Colors.MediumSeaGreen),
+                RiskLevel.LowRisk => new SolidColorBrush(Colors.DarkOrange),
+                RiskLevel.Review => new SolidColorBrush(Colors.IndianRed),
                 RiskLevel.Protected => new SolidColorBrush(Colors.Gray),
                 _ => new SolidColorBrush(Colors.Gray)
             };
