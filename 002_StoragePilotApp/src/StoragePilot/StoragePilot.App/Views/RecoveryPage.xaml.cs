@@ -36,7 +36,7 @@ public sealed partial class RecoveryPage : Page
         var result = await ViewModel.RestoreItemAsync(item);
         UpdateSelectionUi();
 
-        if (result.Status == RecoveryRestoreStatus.Conflict)
+        if (result.Status == RecoveryRestoreStatus.Collision)
         {
             var dialog = new ContentDialog
             {
@@ -58,7 +58,7 @@ public sealed partial class RecoveryPage : Page
                 ShellLauncher.HighlightFile(result.DestinationPath);
             }
         }
-        else if (result.Status == RecoveryRestoreStatus.IntegrityFailed)
+        else if (result.Status == RecoveryRestoreStatus.Corrupted)
         {
             var dialog = new ContentDialog
             {
