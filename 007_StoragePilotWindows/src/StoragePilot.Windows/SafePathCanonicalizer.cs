@@ -31,9 +31,7 @@ public static class SafePathCanonicalizer
     /// <summary>True for a junction, symbolic link or other reparse point; false for a path that does not exist.</summary>
     public static bool IsReparsePoint(string path)
     {
-        var info = new FileInfo(path);
-        return info.Exists || Directory.Exists(path)
-            ? (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0 || info.LinkTarget is not null
-            : false;
+        return (File.Exists(path) || Directory.Exists(path))
+            && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
     }
 }
