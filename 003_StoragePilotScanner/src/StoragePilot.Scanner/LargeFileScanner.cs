@@ -60,6 +60,7 @@ public sealed class LargeFileScanner : ILargeFileAnalyzer
             ".dmp" or ".bak" => "Backups & Dumps",
             ".vdi" => "Virtual Machines",
             ".psd" or ".raw" or ".png" or ".ai" => "High-Res Media",
+            ".pdf" or ".doc" or ".docx" or ".xls" or ".xlsx" or ".ppt" or ".pptx" => "Documents",
             _ => "Other"
         };
     }
