@@ -59,8 +59,8 @@ public sealed class CleanupTests : IDisposable
         Tree.File("windows/Temp/fresh.tmp", 300);
         Tree.File("local/CrashDumps/app.dmp", 400);
         Tree.File("local/Google/Chrome/User Data/Default/Cache/Cache_Data/f_0001", 500);
-        Aged(Tree.File("windows/Logs/CBS/CBS.log", 600), 24 * 40);
-        Tree.File("windows/Logs/CBS/current.log", 700);
+        Aged(Tree.File("temp/CBS/CBS.log", 600), 24 * 40);
+        Tree.File("temp/CBS/current.log", 700);
 
         var items = await _engine.ScanAllAsync();
 
@@ -139,6 +139,22 @@ public sealed class CleanupTests : IDisposable
 
         Assert.Equal(CleanupItemStatus.Skipped, Assert.Single(summary.Results).Status);
         Assert.True(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task OldLogInATempSubfolderIsCleanedWhileFreshAndTopLevelFilesFollowTheirOwnRules()
+    {
+        string old = Aged(Tree.File("temp/app/logs/trace.log", 100), 24 * 40);
+        string fresh = Tree.File("temp/app/logs/today.log", 200);
+        string topLevel = Aged(Tree.File("temp/setup.log", 300), 24 * 40);
+        var items = await _engine.ScanAllAsync();
+        Assert.Equal(new[] { (topLevel, CleanupCategory.UserTemp), (old, CleanupCategory.SystemLogs) }, items.Select(i => (i.Path, i.Category)));
+
+        var summary = await _engine.ExecuteCleanupAsync(items.Where(i => i.Category == CleanupCategory.SystemLogs).ToList(), useQuarantine: false);
+
+        Assert.Equal(CleanupItemStatus.Success, Assert.Single(summary.Results).Status);
+        Assert.False(File.Exists(old));
+        Assert.True(File.Exists(fresh) && File.Exists(topLevel));
     }
 
     [Fact]

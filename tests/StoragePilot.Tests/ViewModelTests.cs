@@ -124,6 +124,23 @@ public class ViewModelTests
     }
 
     [Fact]
+    public async Task Cleanup_AnExcludedFoldersCacheIsNeitherCleanedNorListedOnceTheExclusionIsAdded()
+    {
+        using var host = await AppHost.StartAsync();
+        string cache = host.Tree.File("local/Google/Chrome/User Data/Default/Cache/Cache_Data/f_0001", 500);
+        var cleanup = host.Get<CleanupViewModel>();
+        await cleanup.ScanCleanupCandidatesAsync();
+        Assert.Single(cleanup.CleanupCandidates);
+
+        await host.Get<SettingsViewModel>().AddExclusionAsync(Path.Combine(host.Machine.LocalAppData, "Google"));
+        await cleanup.ExecuteCleanupAsync();
+
+        Assert.Equal(1, cleanup.LastSessionSummary!.SkippedCount);
+        Assert.True(File.Exists(cache));
+        Assert.Empty(cleanup.CleanupCandidates);
+    }
+
+    [Fact]
     public async Task Developer_ScansAndMovesAProjectsArtifactsLeavingManifestAndSources()
     {
         using var host = await AppHost.StartAsync();

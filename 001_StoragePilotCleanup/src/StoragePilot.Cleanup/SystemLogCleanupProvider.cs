@@ -5,7 +5,7 @@ using StoragePilot.Windows;
 
 namespace StoragePilot.Cleanup;
 
-/// <summary>Old log files Windows leaves under its Logs folder (CBS, DISM, setup and update logs).</summary>
+/// <summary>Old application logs left in the subfolders of the user temp folder (its own files are UserTempCleanupProvider's).</summary>
 public class SystemLogCleanupProvider : ICleanupProvider
 {
     private const int StaleAfterDays = 30;
@@ -14,7 +14,7 @@ public class SystemLogCleanupProvider : ICleanupProvider
     private readonly ISafetyEngine _safetyEngine;
 
     public string ProviderId => "SystemLogProvider";
-    public string DisplayName => "Old Windows Log Files";
+    public string DisplayName => "Old Application Logs";
     public CleanupCategory Category => CleanupCategory.SystemLogs;
 
     public SystemLogCleanupProvider(ISafetyEngine safetyEngine)
@@ -25,19 +25,18 @@ public class SystemLogCleanupProvider : ICleanupProvider
     public Task<IReadOnlyList<CleanupItem>> ScanAsync(IProgress<ScanProgress>? progress = null, CancellationToken ct = default)
     {
         var items = new List<CleanupItem>();
-        var windowsPath = WindowsKnownFolders.GetWindowsPath();
-        var logsPath = string.IsNullOrWhiteSpace(windowsPath) ? string.Empty : Path.Combine(windowsPath, "Logs");
-        if (!Directory.Exists(logsPath))
+        var tempPath = WindowsKnownFolders.GetUserTempPath();
+        if (string.IsNullOrWhiteSpace(tempPath) || !Directory.Exists(tempPath))
         {
             return Task.FromResult<IReadOnlyList<CleanupItem>>(items);
         }
 
         var cutoff = DateTime.UtcNow.AddDays(-StaleAfterDays);
-        var logs = new DirectoryInfo(logsPath);
-        foreach (var file in LogPatterns.SelectMany(pattern => logs.EnumerateFiles(pattern, CleanupProviderSafety.RecursiveNoReparseOptions)))
+        var subfolders = new DirectoryInfo(tempPath).EnumerateDirectories("*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint });
+        foreach (var file in subfolders.SelectMany(folder => LogPatterns.SelectMany(pattern => folder.EnumerateFiles(pattern, CleanupProviderSafety.RecursiveNoReparseOptions))))
         {
             ct.ThrowIfCancellationRequested();
-            if (file.LastWriteTimeUtc > cutoff || _safetyEngine.IsReparsePoint(file.FullName))
+            if (file.LastWriteTimeUtc > cutoff || _safetyEngine.IsReparsePoint(file.FullName) || _safetyEngine.IsPathProtected(file.FullName))
             {
                 continue;
             }
@@ -49,9 +48,9 @@ public class SystemLogCleanupProvider : ICleanupProvider
                 Category = Category,
                 SizeBytes = file.Length,
                 RiskLevel = RiskLevel.Safe,
-                Reason = $"Windows log file not written for at least {StaleAfterDays} days.",
+                Reason = $"Application log file not written for at least {StaleAfterDays} days.",
                 Provider = ProviderId,
-                RequiresElevation = true,
+                RequiresElevation = false,
                 IsRecoverable = true,
                 LastModified = file.LastWriteTimeUtc
             });

@@ -180,6 +180,12 @@ public partial class App : Application
                 return;
             }
 
+            var safetyEngine = GetService<ISafetyEngine>();
+            foreach (var exclusion in await GetService<ISettingsService>().GetCustomExclusionsAsync())
+            {
+                safetyEngine.RegisterCustomExclusion(exclusion);
+            }
+
             _ = InitializeLicenseAsync(licenseService, logFile);
             _ = maintenance.StartAsync(); // Fire and forget start
         }

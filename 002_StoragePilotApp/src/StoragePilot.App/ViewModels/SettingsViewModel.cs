@@ -10,6 +10,7 @@ public partial class SettingsViewModel : BaseViewModel
 {
     private readonly ISettingsService _settingsService;
     private readonly ILicenseService _licenseService;
+    private readonly ISafetyEngine _safetyEngine;
 
     [ObservableProperty] private string _licenseStatus = "Free Edition";
     [ObservableProperty] private string _licenseKeyInput = string.Empty;
@@ -18,10 +19,11 @@ public partial class SettingsViewModel : BaseViewModel
     public ObservableCollection<string> CustomExclusions { get; } = [];
     public IReadOnlyList<int> RecoveryRetentionOptions { get; } = RecoveryVaultPolicy.RetentionDayOptions;
 
-    public SettingsViewModel(ISettingsService settingsService, ILicenseService licenseService)
+    public SettingsViewModel(ISettingsService settingsService, ILicenseService licenseService, ISafetyEngine safetyEngine)
     {
         _settingsService = settingsService;
         _licenseService = licenseService;
+        _safetyEngine = safetyEngine;
         Title = "Settings & Preferences";
         LicenseStatus = $"{_licenseService.CurrentState} Edition";
     }
@@ -80,6 +82,7 @@ public partial class SettingsViewModel : BaseViewModel
     {
         if (string.IsNullOrWhiteSpace(path)) return;
         await _settingsService.AddCustomExclusionAsync(path);
+        _safetyEngine.RegisterCustomExclusion(path);
         if (!CustomExclusions.Contains(path)) CustomExclusions.Add(path);
         StatusMessage = $"Added exclusion '{path}'.";
     }
