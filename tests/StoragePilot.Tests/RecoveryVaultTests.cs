@@ -1,3 +1,6 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging.Abstractions;
 using StoragePilot.Cleanup;
 using StoragePilot.Core.Enums;
@@ -83,10 +86,35 @@ public sealed class RecoveryVaultTests : IDisposable
         Assert.Equal(RecoveryRestoreStatus.Collision, collision.Status);
         Assert.Equal(7, new FileInfo(occupied).Length);
 
+        // The destination taken after the workflow's check, then a cancelled restore: the backup stays restorable.
+        Assert.False(await _vault.RestoreAsync(occupiedItem.Id));
+        Assert.Equal(7, new FileInfo(occupied).Length);
+        File.Delete(occupied);
+        using var cancel = new CancellationTokenSource();
+        var cancelling = new QuarantineService(new PooledDbContextFactory<StoragePilotDbContext>(
+            new DbContextOptionsBuilder<StoragePilotDbContext>().UseSqlite($"Data Source={_db.Path}")
+                .AddInterceptors(new CancelOnceRestoring(cancel)).Options), new SafetyEngine());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelling.RestoreAsync(occupiedItem.Id, cancel.Token));
+        Assert.True((await _vault.GetQuarantinedItemsAsync()).Single(i => i.Id == occupiedItem.Id) is { State: QuarantineState.Active, CanRestore: true });
+        Assert.Equal(RecoveryRestoreStatus.Success, (await _recovery.RestoreAsync(occupiedItem.Id)).Status);
+        Assert.Equal(100, new FileInfo(occupied).Length);
+
         // Authenticated decryption fails loudly; the Recovery page reports the exception.
         await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(() => _recovery.RestoreAsync(alteredItem.Id));
         Assert.False(File.Exists(altered));
         Assert.Equal(QuarantineState.Corrupted, (await _vault.GetQuarantinedItemsAsync()).Single(i => i.Id == alteredItem.Id).State);
+    }
+
+    private sealed class CancelOnceRestoring(CancellationTokenSource cancel) : SaveChangesInterceptor
+    {
+        public override ValueTask<int> SavedChangesAsync(SaveChangesCompletedEventData eventData, int result, CancellationToken ct = default)
+        {
+            if (eventData.Context!.ChangeTracker.Entries<QuarantineRecordEntity>().Any(e => e.Entity.State == QuarantineState.Restoring))
+            {
+                cancel.Cancel();
+            }
+            return base.SavedChangesAsync(eventData, result, ct);
+        }
     }
 
     [Fact]

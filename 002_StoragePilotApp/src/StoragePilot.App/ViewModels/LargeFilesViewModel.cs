@@ -109,7 +109,11 @@ public partial class LargeFilesViewModel : BaseViewModel
     public void FilterCategory(string category)
     {
         SelectedCategory = category;
-        ApplyCategoryFilter();
+        // A running scan still adds to the list on a worker thread; it applies the filter when it ends.
+        if (!IsBusy)
+        {
+            ApplyCategoryFilter();
+        }
     }
 
     private void ApplyCategoryFilter()
@@ -190,6 +194,8 @@ public partial class LargeFilesViewModel : BaseViewModel
                     {
                         lastUiDispatch = now;
                         var itemsToAdd = batch.ToList();
+                        // Summed on this worker, the only thread adding to the list during the scan.
+                        var discoveredBytes = _discoveredFiles.Sum(f => f.SizeBytes);
                         batch.Clear();
 
                         App.MainWindow?.DispatcherQueue?.TryEnqueue(() =>
@@ -201,7 +207,7 @@ public partial class LargeFilesViewModel : BaseViewModel
                                     Files.Add(it);
                                 }
                             }
-                            TotalDiscoveredBytes = _discoveredFiles.Sum(f => f.SizeBytes);
+                            TotalDiscoveredBytes = discoveredBytes;
                             FormattedTotalDiscovered = DriveInfoModel.FormatBytes(TotalDiscoveredBytes);
                             HasFiles = Files.Count > 0;
                         });

@@ -358,15 +358,17 @@ namespace StoragePilot.Infrastructure.Services
                     ct).ConfigureAwait(false);
                 if (!decryptSucceeded)
                 {
-                    record.State = QuarantineState.Corrupted;
-                    record.CanRestore = false;
-                    await db.SaveChangesAsync(ct).ConfigureAwait(false);
+                    // A file or folder now at the original path is a conflict: the verified backup stays restorable.
+                    bool destinationOccupied = File.Exists(record.OriginalPath) || Directory.Exists(record.OriginalPath);
+                    record.State = destinationOccupied ? QuarantineState.Active : QuarantineState.Corrupted;
+                    record.CanRestore = destinationOccupied;
+                    await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
                     return false;
                 }
 
                 record.State = QuarantineState.Restored;
                 record.CanRestore = false;
-                await db.SaveChangesAsync(ct).ConfigureAwait(false);
+                await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
 
                 if (File.Exists(record.QuarantinePath))
                 {
@@ -375,11 +377,14 @@ namespace StoragePilot.Infrastructure.Services
 
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
-                record.State = QuarantineState.Corrupted;
-                record.CanRestore = false;
-                await db.SaveChangesAsync(ct).ConfigureAwait(false);
+                // A cancelled restore, or one whose destination was taken before the move, leaves the backup intact.
+                bool backupIntact = ex is OperationCanceledException
+                    || (ex is IOException && (File.Exists(record.OriginalPath) || Directory.Exists(record.OriginalPath)));
+                record.State = backupIntact ? QuarantineState.Active : QuarantineState.Corrupted;
+                record.CanRestore = backupIntact;
+                await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
                 throw;
             }
         }
