@@ -27,7 +27,7 @@ public class BrowserCacheCleanupProvider : ICleanupProvider
             return Task.FromResult<IReadOnlyList<CleanupItem>>(items);
 
         // Targeted cache directories for top browsers
-        var browsers = new (string Name, string SrubPath)[]
+        var browsers = new (string Name, string SubPath)[]
         {
             ("Microsoft Edge", Path.Combine("Microsoft", "Edge", "User Data", "Default", "Cache", "Cache_Data")),
             ("Google Chrome", Path.Combine("Google", "Chrome", "User Data", "Default", "Cache", "Cache_Data")),
@@ -39,7 +39,7 @@ public class BrowserCacheCleanupProvider : ICleanupProvider
         {
             ct.ThrowIfCancellationRequested();
 
-            var cachePath = Path.Combine(localAppData, browser.SrubPath);
+            var cachePath = Path.Combine(localAppData, browser.SubPath);
             if (Directory.Exists(cachePath))
             {
                 try
