@@ -14,7 +14,7 @@ public partial class SettingsViewModel : BaseViewModel
 
     [ObservableProperty] private string _licenseStatus = "Free Edition";
     [ObservableProperty] private string _licenseKeyInput = string.Empty;
-    [ObservableProperty] private int _recoveryRetentionDays = 14;
+    [ObservableProperty] private int _recoveryRetentionDays = RecoveryVaultPolicy.DefaultRetentionDays;
 
     public ObservableCollection<string> CustomExclusions { get; } = [];
     public IReadOnlyList<int> RecoveryRetentionOptions { get; } = RecoveryVaultPolicy.RetentionDayOptions;
@@ -37,8 +37,8 @@ public partial class SettingsViewModel : BaseViewModel
         foreach (var item in exclusions) CustomExclusions.Add(item);
 
         var retention = await _settingsService.GetSettingAsync<int>(
-            "RecoveryVault.RetentionDays",
-            14);
+            RecoveryVaultPolicy.RetentionDaysSettingKey,
+            RecoveryVaultPolicy.DefaultRetentionDays);
         RecoveryRetentionDays = RecoveryVaultPolicy.ClampRetentionDays(retention);
     }
 
@@ -47,7 +47,7 @@ public partial class SettingsViewModel : BaseViewModel
     {
         RecoveryRetentionDays = RecoveryVaultPolicy.ClampRetentionDays(RecoveryRetentionDays);
         await _settingsService.SetSettingAsync(
-            "RecoveryVault.RetentionDays",
+            RecoveryVaultPolicy.RetentionDaysSettingKey,
             RecoveryRetentionDays);
         StatusMessage = $"New Recovery Vault items will use a {RecoveryRetentionDays}-day retention period.";
     }
