@@ -107,7 +107,7 @@ public sealed class StorageInsightsService : IStorageInsightsService
         // sit inside another rule's location (for example Android\sdk inside
         // Android); the outer value then has the inner one subtracted before
         // anything is reported.
-        var exclusiveSizes = ExcludeNestedRuleLocations(resolved.SelectMany(r => r.Item2).Select(p => p.Path).ToList(), sizes);
+        var exclusiveSizes = ExcludeNestedRuleLocations(resolved.SelectMany(r => r.Paths).Select(p => p.Path).ToList(), sizes);
 
         var insights = new List<StorageInsight>();
         foreach (var (rule, paths) in resolved)
