@@ -348,10 +348,9 @@ public sealed class FileSystemTraversalService : IFileSystemTraversalService
                     }
                     else
                     {
-                        long fileSize = fileLength;
-                        scanState.IncrementFiles(fileSize);
+                        scanState.IncrementFiles(fileLength);
 
-                        if (fileSize >= settings.MinFileSizeBytes)
+                        if (fileLength >= settings.MinFileSizeBytes)
                         {
                             await EmitAsync(new FileSystemEntry
                             {
@@ -359,7 +358,7 @@ public sealed class FileSystemTraversalService : IFileSystemTraversalService
                                 ParentPath = current.Path,
                                 Name = name,
                                 Extension = Path.GetExtension(name),
-                                SizeBytes = fileSize,
+                                SizeBytes = fileLength,
                                 LastModifiedUtc = lastWriteTimeUtc,
                                 LastAccessedUtc = lastAccessTimeUtc,
                                 Attributes = attributes,
