@@ -558,7 +558,7 @@ public sealed class FileSystemTraversalService : IFileSystemTraversalService
                         }
                     }
 
-                    if (++processedSinceProgress >= MaxSupportedDepth)
+                    if (++processedSinceProgress >= 256)
                     {
                         ct.ThrowIfCancellationRequested();
                         scanState.Report(current.Path);
