@@ -203,7 +203,7 @@ namespace StoragePilot.Infrastructure.Services
                     IsDirectoryArchive = isDirectory,
                     State = QuarantineState.Pending,
                     QuarantinedAt = DateTime.UtcNow,
-                    ExpiresAt = DateTime.UtcNow.AddDays(14),
+                    ExpiresAt = DateTime.UtcNow.AddDays(RecoveryVaultPolicy.DefaultRetentionDays),
                     Category = category,
 
                     // IMPORTANT: commit the recovery record before deleting the original.

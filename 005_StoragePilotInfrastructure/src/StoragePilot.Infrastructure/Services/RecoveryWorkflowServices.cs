@@ -36,8 +36,8 @@ public sealed class RetentionAwareQuarantineService : IQuarantineService
         {
             var retentionDays = RecoveryVaultPolicy.ClampRetentionDays(
                 await _settings.GetSettingAsync(
-                    "RecoveryVault.RetentionDays",
-                    14,
+                    RecoveryVaultPolicy.RetentionDaysSettingKey,
+                    RecoveryVaultPolicy.DefaultRetentionDays,
                     ct).ConfigureAwait(false));
 
             var expiresAt = item.QuarantinedAt.AddDays(retentionDays);
