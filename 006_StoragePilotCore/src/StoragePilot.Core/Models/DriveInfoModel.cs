@@ -36,13 +36,13 @@ public class DriveInfoModel
     {
         string[] Suffix = { "B", "KB", "MB", "GB", "TB", "PB" };
         int i = 0;
-        decimal dblSByte = bytes;
-        while (Math.Round(dblSByte / 1024) >= 1)
+        decimal size = bytes;
+        while (Math.Round(size / 1024) >= 1)
         {
-            dblSByte /= 1024;
+            size /= 1024;
             i++;
             if (i >= Suffix.Length - 1) break;
         }
-        return $"{dblSByte:n1} {Suffix[i]}";
+        return $"{size:n1} {Suffix[i]}";
     }
 }
